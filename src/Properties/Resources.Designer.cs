@@ -117,7 +117,7 @@ namespace EvreMex.Plugin.Schedular.Properties {
         }
         
         /// <summary>
-        ///   查詢類似 其他 的本機化字串。
+        ///   查詢類似 其他 {0} 的本機化字串。
         /// </summary>
         internal static string strOther {
             get {
@@ -135,7 +135,7 @@ namespace EvreMex.Plugin.Schedular.Properties {
         }
         
         /// <summary>
-        ///   查詢類似 本週行程 的本機化字串。
+        ///   查詢類似 日,一,二,三,四,五,六 的本機化字串。
         /// </summary>
         internal static string strWeekName {
             get {
