@@ -476,7 +476,7 @@ namespace EvreMex.Plugin.Schedular
 			ToolStripButton[] data = new ToolStripButton[]{this.tsBtnDay, this.tsBtnWeek, this.tsBtnMonth};
 			CheckGroup(data, sender);
 			OnDateChanged(sender, e);
-			CreateSchedular(false);
+			CreateSchedular(true);
 		}
 
 		protected override void OnShown(EventArgs e)
@@ -1413,7 +1413,7 @@ namespace EvreMex.Plugin.Schedular
 							scCount = 0;
 							while(scCount < 5)
 							{
-								if(mdata[pos].regular[scCount] == null)
+								if(mdata[pos].regular[scCount] == null && (scCount < 4 || mdata[pos].extradata.Count == 0))
 									break;
 								scCount++;
 							}
@@ -1422,8 +1422,8 @@ namespace EvreMex.Plugin.Schedular
 						{
 							resFrom = -1;
 							// When the first overflow arrives, the entry in the fifth row moves to
-							// extradata as well. That frees row 4 to show the "other" count
-							// instead of a bar.
+							// extradata as well. Row 4 then shows the "other" count instead of
+							// a bar, and no later entry takes it.
 							if(mdata[pos].extradata.Count == 0 && mdata[pos].regular[4]!=null)
 							{
 								mdata[pos].extradata.Add(mdata[pos].regular[4]);
