@@ -1,0 +1,228 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using EvreMex.Plugin;
+using EvreMex.Plugin.Schedular;
+using Xunit;
+
+namespace SchedularTests
+{
+    public class ViewTests
+    {
+        static readonly DateTime Today = DateTime.Today;
+        static readonly DateTime First = new DateTime(Today.Year, Today.Month, 1);
+
+        static void Click(SchedularForm form, string button)
+        {
+            ((ToolStripButton)form.MainToolStrip.Items[button]).PerformClick();
+            HostRun.Pump();
+        }
+
+        static bool Painted(Bitmap bmp, double x, double y)
+        {
+            Color c = bmp.GetPixel((int)x, (int)y);
+            return c.R < 250 || c.G < 250 || c.B < 250;
+        }
+
+        [Fact]
+        public void HostFindsPluginWithNameAndIconAndHandsItTheUtility()
+        {
+            using (HostRun run = new HostRun())
+                HostRun.Ui(delegate
+                {
+                    run.Start();
+                    IVVCardFormPlugin plugin = run.Main.EnumPlugins<IVVCardFormPlugin>().OfType<EvreMex.Plugin.Schedular.Schedular>().Single();
+                    Assert.Equal("行程", plugin.PluginName);
+                    Assert.Same(run.Main, EvreMex.Plugin.Schedular.Schedular.util);
+                    ToolStripMenuItem newMenu = (ToolStripMenuItem)run.Main.MainMenuStrip.Items[1];
+                    Assert.Contains(newMenu.DropDownItems.Cast<ToolStripItem>(), i => i.Text == "行程" && i.Image != null);
+                });
+        }
+
+        [Fact]
+        public void OpensOnTheMonthOfToday()
+        {
+            using (HostRun run = new HostRun())
+            {
+                run.Add("A", Today.AddHours(9), Today.AddHours(10));
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    Assert.Equal(Today.ToString("Y"), form.DateTitle);
+                    Assert.Equal("A", form.MonthData.Single(c => c.date == Today).regular[0].title);
+                });
+            }
+        }
+
+        [Fact]
+        public void WithoutDateColumnShowsInformationAndNoWindow()
+        {
+            using (HostRun run = new HostRun())
+                HostRun.Ui(delegate
+                {
+                    string caption = null;
+                    HostRun.OnModal(delegate(Form box) { caption = box.Text; box.Close(); });
+                    Assert.Null(run.Start(DBAttrType.Date, DBAttrType.EndDate));
+                    Assert.Equal("Information", caption);
+                    Assert.Empty(run.Main.MdiChildren);
+                    Assert.Empty(run.Main.EnumTarget<IVVForm>(null, true));
+                });
+        }
+
+        [Fact]
+        public void MonthShowsBarsOverDayCellsAndMoreThanFiveInOther()
+        {
+            using (HostRun run = new HostRun())
+            {
+                DateTime busy = First.AddDays(19);
+                for (int i = 0; i < 7; i++)
+                    run.Add("E" + i, busy.AddHours(8 + i), busy.AddHours(9 + i));
+                run.Add("Trip", First.AddDays(10), First.AddDays(12).AddHours(12));
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    MonthCellData cell = form.MonthData.Single(c => c.date == busy);
+                    Assert.Equal(new[] { "E0", "E1", "E2", "E3" }, cell.regular.Take(4).Select(d => d.title));
+                    Assert.Null(cell.regular[4]);
+                    Assert.Equal(new[] { "E4", "E5", "E6" }, cell.extradata.Select(d => d.title));
+
+                    int start = Array.FindIndex(form.MonthData, c => c.date == First.AddDays(10));
+                    Assert.All(form.MonthData.Skip(start).Take(3), c => Assert.Equal("Trip", c.regular[0].title));
+                    Bitmap bmp = new Bitmap(800, 700);
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    {
+                        g.Clear(Color.White);
+                        form.DrawMonthSchedular(false, g, 800, 700);
+                    }
+                    // Row 0 of a cell lies one sixth of a week row below the day number.
+                    double barwidth = 800 / 7.0, barheight = (700 - 23) / 6.0, line = (int)(barheight / 6);
+                    Assert.True(Painted(bmp, (start % 7 + 0.5) * barwidth, (start / 7) * barheight + 23 + line * 1.5));
+                    Assert.False(Painted(bmp, (start % 7 + 0.5) * barwidth, (start / 7) * barheight + 23 + line * 2.5));
+                });
+            }
+        }
+
+        [Fact]
+        public void WeekShowsSevenDaysFromSundayWithBarsAtTheirHours()
+        {
+            using (HostRun run = new HostRun())
+            {
+                run.Add("A", Today.AddHours(9), Today.AddHours(10));
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    Click(form, "tsBtnWeek");
+                    Assert.Equal(7, form.WeekData.Length);
+                    Assert.Equal(Today.AddDays(-(int)Today.DayOfWeek), form.WeekData[0].date.Date);
+                    int day = (int)Today.DayOfWeek;
+                    Assert.Equal("A", form.WeekData[day].list.Single().title);
+                    Bitmap bmp = new Bitmap(600, 700);
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    {
+                        g.Clear(Color.White);
+                        form.DrawWeekSchedular(false, g, 600, 700);
+                    }
+                    double x = 600 / 14.0 + (day + 0.5) * (600 - 600 / 14.0) / 7, hour = (700 - 23) / 24.0;
+                    Assert.True(Painted(bmp, x, 23 + 9.5 * hour));
+                    Assert.False(Painted(bmp, x, 23 + 10.5 * hour));
+                });
+            }
+        }
+
+        [Fact]
+        public void DayShowsOneRowAnEntryAndLeavesOutZeroLength()
+        {
+            using (HostRun run = new HostRun())
+            {
+                run.Add("A", Today.AddHours(9), Today.AddHours(10));
+                run.Add("Zero", Today.AddHours(10), Today.AddHours(10));
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    Click(form, "tsBtnDay");
+                    Assert.Equal("A", form.DayData.list.Single().title);
+                    Bitmap bmp = new Bitmap(800, 40);
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    {
+                        g.Clear(Color.White);
+                        form.DrawDaySchedular(false, g, 800, 40, 0, 1);
+                    }
+                    double hour = 700 / 24.0;
+                    Assert.True(Painted(bmp, 100 + 9.5 * hour, 30));
+                    Assert.False(Painted(bmp, 100 + 10.5 * hour, 30));
+                });
+            }
+        }
+
+        [Fact]
+        public void ToolbarButtonsSwitchViewsOneCheckedAtATime()
+        {
+            using (HostRun run = new HostRun())
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    string[] buttons = { "tsBtnDay", "tsBtnWeek", "tsBtnMonth" };
+                    ScheduleType[] types = { ScheduleType.Day, ScheduleType.Week, ScheduleType.Month };
+                    for (int i = 0; i < 3; i++)
+                    {
+                        Click(form, buttons[i]);
+                        Assert.Equal(types[i], form.ScheduleType);
+                        Assert.Equal(new[] { buttons[i] }, buttons.Where(b => ((ToolStripButton)form.MainToolStrip.Items[b]).Checked));
+                    }
+                    Click(form, "tsBtnMonth");
+                    Assert.True(((ToolStripButton)form.MainToolStrip.Items["tsBtnMonth"]).Checked);
+                    // A view shown again after a move shows the new date, not the one it had.
+                    Click(form, "tsBtnNext");
+                    Click(form, "tsBtnWeek");
+                    DateTime next = Today.AddMonths(1);
+                    Assert.Equal(next.AddDays(-(int)next.DayOfWeek), form.WeekData[0].date.Date);
+                });
+        }
+
+        [Fact]
+        public void PrevNextAndDatePickerMoveAndLabelAndNodeFollow()
+        {
+            using (HostRun run = new HostRun())
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    Click(form, "tsBtnNext");
+                    Assert.Equal(Today.AddMonths(1).ToString("Y"), form.DateTitle);
+                    Assert.Equal("行程[" + form.DateTitle + "]", form.ProjectNode.Text);
+                    Click(form, "tsBtnPrev");
+                    Click(form, "tsBtnDay");
+                    Click(form, "tsBtnPrev");
+                    Assert.Equal(Today.AddDays(-1).ToString("D"), form.DateTitle);
+                    Click(form, "tsBtnWeek");
+                    Click(form, "tsBtnNext");
+                    DateTime sunday = Today.AddDays(6 - (int)Today.AddDays(6).DayOfWeek);
+                    Assert.Equal(sunday.ToString("d") + " - " + sunday.AddDays(6).ToString("d"), form.DateTitle);
+                    Assert.Equal(sunday, form.WeekData[0].date.Date);
+                    form.MainToolStrip.Items.OfType<ToolStripDate>().Single().Value = Today.AddDays(30);
+                    HostRun.Pump();
+                    DateTime other = Today.AddDays(30 - (int)Today.AddDays(30).DayOfWeek);
+                    Assert.Equal(other, form.WeekData[0].date.Date);
+                    Assert.Equal("行程[" + form.DateTitle + "]", form.ProjectNode.Text);
+                });
+        }
+
+        [Fact]
+        public void HostMenusFollowTheActiveFormsEnableMenus()
+        {
+            using (HostRun run = new HostRun())
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    ToolStripMenuItem file = (ToolStripMenuItem)run.Main.MainMenuStrip.Items[0];
+                    Assert.Equal(EnableType.Save | EnableType.Print, form.EnableMenus);
+                    run.Main.UpdateMenus();
+                    Assert.True(file.DropDownItems["Print"].Enabled && file.DropDownItems["Save"].Enabled);
+                    ((ToolStripMenuItem)run.Main.MainMenuStrip.Items[1]).DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Database").PerformClick();
+                    HostRun.Pump();
+                    run.Main.UpdateMenus();
+                    Assert.False(file.DropDownItems["Print"].Enabled || file.DropDownItems["Save"].Enabled);
+                });
+        }
+    }
+}
