@@ -2190,7 +2190,7 @@ namespace EvreMex.Plugin.Schedular
 					ctrl.Dock = DockStyle.Fill;
 					form.Controls.Add(ctrl);
 					this.maintextform = form;
-					ShowWindow(form.Handle, 4);
+					form.Show();
 					// Capture lets the popup's MouseMove close it once the pointer leaves the drag
 					// box around the window's origin.
 					form.Capture = true;
