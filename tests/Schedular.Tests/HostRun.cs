@@ -85,9 +85,9 @@ namespace SchedularTests
         /// <summary>
         /// Lets the UI thread handle its messages for a while.
         /// </summary>
-        public static void Pump()
+        public static void Pump(int milliseconds = 300)
         {
-            DateTime until = DateTime.Now.AddMilliseconds(300);
+            DateTime until = DateTime.Now.AddMilliseconds(milliseconds);
             while (DateTime.Now < until)
             {
                 Application.DoEvents();
