@@ -81,7 +81,8 @@ namespace EvreMex.Plugin.Schedular
                         daypt_pos = 0;
                     int total_rows = sform.DayData.list.Count - daypt_pos;
                     int row_height = CentiToPixel(0.5f, g.DpiY);
-                    int now_rows = rect.Height / ((total_rows +2) * row_height);
+                    // A page holds the title row and the schedule, which is now_rows + 2 rows high.
+                    int now_rows = rect.Height / row_height - 3;
                     if (now_rows > total_rows)
                         now_rows = total_rows;
                     int scheduler_height = row_height * (now_rows + 2);

@@ -821,7 +821,7 @@ namespace EvreMex.Plugin.Schedular
 			{
 				// Row 0 holds the hour labels, and each later row draws one entry after skipping
 				// start_pos entries.
-				if(idx>(count-start_pos))
+				if(idx>count)
 					break;
 				if(idx>0)
 				{
