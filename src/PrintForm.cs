@@ -95,7 +95,7 @@ namespace EvreMex.Plugin.Schedular
                     {
                         Font f = new Font(FontFamily.GenericSansSerif, row_height * 0.9f,
                             GraphicsUnit.Pixel);
-                        StringFormat format = (StringFormat)StringFormat.GenericDefault.Clone();
+                        StringFormat format = new StringFormat();
                         format.LineAlignment = StringAlignment.Center;
                         format.Alignment = StringAlignment.Center;
                         format.FormatFlags |= StringFormatFlags.NoClip;
@@ -133,7 +133,7 @@ namespace EvreMex.Plugin.Schedular
                     {
                         Font f = new Font(FontFamily.GenericSansSerif, title_height,
                             GraphicsUnit.Pixel);
-                        StringFormat format = (StringFormat)StringFormat.GenericDefault.Clone();
+                        StringFormat format = new StringFormat();
                         format.LineAlignment = StringAlignment.Center;
                         format.Alignment = StringAlignment.Center;
                         g.DrawString(sform.DateTitle,
