@@ -265,7 +265,7 @@ namespace EvreMex.Plugin.Schedular
 						if(this.cells_m!=null)
 						{
 							ff = this.cells_m[0].date;
-							tt = this.cells_m[this.cells_m.Length-1].date;
+							tt = this.cells_m[this.cells_m.Length-1].date.AddDays(1);
 						}
 						else if(this.cells_w != null)
 						{
@@ -278,8 +278,8 @@ namespace EvreMex.Plugin.Schedular
 						}
 						// Redraw only when the changed card's range overlaps the shown period. The
 						// same three overlap cases are used in CreateDaysSQL.
-						if( (ff < data.date1 && ff >= data.date2) ||
-							(tt > data.date2 && tt <= data.date1) ||
+						if( (data.date1 < tt && data.date1 >= ff) ||
+							(data.date2 > ff && data.date2 <= tt) ||
 							(ff <= data.date2 && tt >= data.date1) )
 							this.CreateSchedular(true);
 					}
