@@ -38,7 +38,11 @@ namespace EvreMex.Plugin.Schedular
             // Preview runs the same PrintPage handler, so the page counter is reset here too.
             p = 0;
             preview.ClientSize = new Size(600, 800);
+            // Mono's preview leaves its own print controller on the document, so that a later
+            // Print would go to the preview; the document's controller is put back.
+            System.Drawing.Printing.PrintController controller = pdoc.PrintController;
             preview.ShowDialog();
+            pdoc.PrintController = controller;
         }
         private int CentiToPixel(float cm, float dpi)
         {
