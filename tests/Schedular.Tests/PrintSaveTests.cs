@@ -124,7 +124,7 @@ namespace SchedularTests
         }
 
         [Fact]
-        public void PrintWindowSendsThePagesToThePrinterQueue()
+        public void PrintWindowPreviewsThenSendsThePagesToThePrinterQueue()
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF");
             Directory.CreateDirectory(folder);
@@ -135,6 +135,8 @@ namespace SchedularTests
                     run.Start();
                     HostRun.OnModal(delegate(Form print)
                     {
+                        HostRun.OnModal(delegate(Form preview) { preview.Close(); });
+                        ((Button)print.Controls["btnPreview"]).PerformClick();
                         HostRun.OnModal(delegate(Form dialog) { ((Button)dialog.AcceptButton).PerformClick(); });
                         ((Button)print.Controls["btnPrint"]).PerformClick();
                         print.Close();
