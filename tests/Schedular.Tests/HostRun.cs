@@ -83,6 +83,15 @@ namespace SchedularTests
         }
 
         /// <summary>
+        /// Clicks a button of the schedule form's toolbar.
+        /// </summary>
+        public static void Click(SchedularForm form, string button)
+        {
+            ((ToolStripButton)form.MainToolStrip.Items[button]).PerformClick();
+            Pump();
+        }
+
+        /// <summary>
         /// Lets the UI thread handle its messages for a while.
         /// </summary>
         public static void Pump(int milliseconds = 300)

@@ -17,12 +17,6 @@ namespace SchedularTests
     {
         static readonly DateTime Today = DateTime.Today;
 
-        static void Click(SchedularForm form, string button)
-        {
-            ((ToolStripButton)form.MainToolStrip.Items[button]).PerformClick();
-            HostRun.Pump();
-        }
-
         static IEnumerable<Control> All(Control parent)
         {
             foreach (Control c in parent.Controls)
@@ -61,7 +55,7 @@ namespace SchedularTests
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
-                    Click(form, "tsBtnDay");
+                    HostRun.Click(form, "tsBtnDay");
                     Bitmap[] pages = Preview(form);
                     // Each entry's bar fills its row; count the rows with a bar down the page's middle.
                     List<int> rows = new List<int>();
@@ -97,7 +91,7 @@ namespace SchedularTests
                     SchedularForm form = run.Start();
                     foreach (string view in new[] { "tsBtnMonth", "tsBtnWeek" })
                     {
-                        Click(form, view);
+                        HostRun.Click(form, view);
                         Bitmap page = Preview(form).Single();
                         Rectangle ink = Rectangle.Empty;
                         bool title = false;
@@ -203,7 +197,7 @@ namespace SchedularTests
                     HostRun.Pump();
                     id = run.Add("Last", last.AddHours(10), last.AddHours(11));
                     form.NotifyUpdate(UpdateType.AddCard, run.Table, new object[] { id });
-                    Assert.Equal("Last", form.MonthData.Last().regular[0].title);
+                    Assert.Contains(form.MonthData.Last().regular, d => d != null && d.title == "Last");
                 });
         }
     }

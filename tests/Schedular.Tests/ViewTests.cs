@@ -13,12 +13,6 @@ namespace SchedularTests
         static readonly DateTime Today = DateTime.Today;
         static readonly DateTime First = new DateTime(Today.Year, Today.Month, 1);
 
-        static void Click(SchedularForm form, string button)
-        {
-            ((ToolStripButton)form.MainToolStrip.Items[button]).PerformClick();
-            HostRun.Pump();
-        }
-
         static bool Painted(Bitmap bmp, double x, double y)
         {
             Color c = bmp.GetPixel((int)x, (int)y);
@@ -112,7 +106,7 @@ namespace SchedularTests
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
-                    Click(form, "tsBtnWeek");
+                    HostRun.Click(form, "tsBtnWeek");
                     Assert.Equal(7, form.WeekData.Length);
                     Assert.Equal(Today.AddDays(-(int)Today.DayOfWeek), form.WeekData[0].date.Date);
                     int day = (int)Today.DayOfWeek;
@@ -140,7 +134,7 @@ namespace SchedularTests
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
-                    Click(form, "tsBtnDay");
+                    HostRun.Click(form, "tsBtnDay");
                     Assert.Equal("A", form.DayData.list.Single().title);
                     Bitmap bmp = new Bitmap(800, 40);
                     using (Graphics g = Graphics.FromImage(bmp))
@@ -166,15 +160,15 @@ namespace SchedularTests
                     ScheduleType[] types = { ScheduleType.Day, ScheduleType.Week, ScheduleType.Month };
                     for (int i = 0; i < 3; i++)
                     {
-                        Click(form, buttons[i]);
+                        HostRun.Click(form, buttons[i]);
                         Assert.Equal(types[i], form.ScheduleType);
                         Assert.Equal(new[] { buttons[i] }, buttons.Where(b => ((ToolStripButton)form.MainToolStrip.Items[b]).Checked));
                     }
-                    Click(form, "tsBtnMonth");
+                    HostRun.Click(form, "tsBtnMonth");
                     Assert.True(((ToolStripButton)form.MainToolStrip.Items["tsBtnMonth"]).Checked);
                     // A view shown again after a move shows the new date, not the one it had.
-                    Click(form, "tsBtnNext");
-                    Click(form, "tsBtnWeek");
+                    HostRun.Click(form, "tsBtnNext");
+                    HostRun.Click(form, "tsBtnWeek");
                     DateTime next = Today.AddMonths(1);
                     Assert.Equal(next.AddDays(-(int)next.DayOfWeek), form.WeekData[0].date.Date);
                 });
@@ -187,15 +181,15 @@ namespace SchedularTests
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
-                    Click(form, "tsBtnNext");
+                    HostRun.Click(form, "tsBtnNext");
                     Assert.Equal(Today.AddMonths(1).ToString("Y"), form.DateTitle);
                     Assert.Equal("行程[" + form.DateTitle + "]", form.ProjectNode.Text);
-                    Click(form, "tsBtnPrev");
-                    Click(form, "tsBtnDay");
-                    Click(form, "tsBtnPrev");
+                    HostRun.Click(form, "tsBtnPrev");
+                    HostRun.Click(form, "tsBtnDay");
+                    HostRun.Click(form, "tsBtnPrev");
                     Assert.Equal(Today.AddDays(-1).ToString("D"), form.DateTitle);
-                    Click(form, "tsBtnWeek");
-                    Click(form, "tsBtnNext");
+                    HostRun.Click(form, "tsBtnWeek");
+                    HostRun.Click(form, "tsBtnNext");
                     DateTime sunday = Today.AddDays(6 - (int)Today.AddDays(6).DayOfWeek);
                     Assert.Equal(sunday.ToString("d") + " - " + sunday.AddDays(6).ToString("d"), form.DateTitle);
                     Assert.Equal(sunday, form.WeekData[0].date.Date);
