@@ -209,6 +209,7 @@ namespace SchedularTests
                 {
                     SchedularForm form = run.Start();
                     ToolStripMenuItem file = (ToolStripMenuItem)run.Main.MainMenuStrip.Items[0];
+                    Assert.True(form.EnablePrint && form.EnableSave);
                     Assert.Equal(EnableType.Save | EnableType.Print, form.EnableMenus);
                     run.Main.UpdateMenus();
                     Assert.True(file.DropDownItems["Print"].Enabled && file.DropDownItems["Save"].Enabled);
