@@ -1217,9 +1217,9 @@ namespace EvreMex.Plugin.Schedular
 					{
 						long ticks = data.date2.Ticks - data.date1.Ticks;
 						int m = (int)(ticks / TimeSpan.TicksPerMinute);
-						// When the span is over a day, only the end's time of day counts. If that
-						// time is midnight, nothing is drawn.
-						if(m>1440)
+						// When the entry began on an earlier day, only the end's time of day
+						// counts. If that time is midnight, nothing is drawn.
+						if(!left)
 						{
 							m = data.date2.Hour*60 + data.date2.Minute;
 							if(m==0)
