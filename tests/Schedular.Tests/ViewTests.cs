@@ -103,6 +103,8 @@ namespace SchedularTests
             using (HostRun run = new HostRun())
             {
                 run.Add("A", Today.AddHours(9), Today.AddHours(10));
+                DateTime sunday = Today.AddDays(-(int)Today.DayOfWeek);
+                run.Add("Night", sunday.AddHours(22), sunday.AddHours(26));
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
@@ -110,7 +112,7 @@ namespace SchedularTests
                     Assert.Equal(7, form.WeekData.Length);
                     Assert.Equal(Today.AddDays(-(int)Today.DayOfWeek), form.WeekData[0].date.Date);
                     int day = (int)Today.DayOfWeek;
-                    Assert.Equal("A", form.WeekData[day].list.Single().title);
+                    Assert.Equal("A", form.WeekData[day].list.Single(d => d.title != "Night").title);
                     Bitmap bmp = new Bitmap(600, 700);
                     using (Graphics g = Graphics.FromImage(bmp))
                     {
@@ -120,6 +122,10 @@ namespace SchedularTests
                     double x = 600 / 14.0 + (day + 0.5) * (600 - 600 / 14.0) / 7, hour = (700 - 23) / 24.0;
                     Assert.True(Painted(bmp, x, 23 + 9.5 * hour));
                     Assert.False(Painted(bmp, x, 23 + 10.5 * hour));
+                    // An entry over midnight ends on Monday at its end time.
+                    x = 600 / 14.0 + 1.5 * (600 - 600 / 14.0) / 7;
+                    Assert.True(Painted(bmp, x, 23 + 1.5 * hour));
+                    Assert.False(Painted(bmp, x, 23 + 3 * hour));
                 });
             }
         }
