@@ -87,6 +87,17 @@ namespace SchedularTests
             return row => bmp.GetPixel(Row(Day, row).X - 10, Row(Day, row).Y - 10 + 6);
         }
 
+        /// <summary>
+        /// Right-clicks the picture and gives the context menu that opens.
+        /// </summary>
+        static ContextMenuStrip Menu(PictureBox picture, Point pt)
+        {
+            Painted painted = ToolStripManager.Renderer as Painted ?? new Painted();
+            ToolStripManager.Renderer = painted;
+            Click(picture, MouseButtons.Right, pt, 1);
+            return painted.Strips.OfType<ContextMenuStrip>().Last();
+        }
+
         static ToolStripItem Item(ToolStripItemCollection items, string text)
         {
             return items.Cast<ToolStripItem>().Single(i => i.Text == text);
@@ -136,12 +147,9 @@ namespace SchedularTests
             using (HostRun run = new HostRun())
                 HostRun.Ui(delegate
                 {
-                    Painted painted = new Painted();
-                    ToolStripManager.Renderer = painted;
                     SchedularForm form = Start(run);
                     PictureBox picture = Picture(form);
-                    Click(picture, MouseButtons.Right, Row(Day, 1), 1);
-                    ContextMenuStrip menu = painted.Strips.OfType<ContextMenuStrip>().Last();
+                    ContextMenuStrip menu = Menu(picture, Row(Day, 1));
                     ToolStripMenuItem colour = (ToolStripMenuItem)menu.Items[0];
                     ColorSelectorControl selector = (ColorSelectorControl)((ToolStripControlHost)colour.DropDownItems[0]).Control;
                     Func<int, Color> before = Bottoms(form);
@@ -157,8 +165,7 @@ namespace SchedularTests
                     ToolStripMenuItem transfer = (ToolStripMenuItem)Item(menu.Items, "Transfer to Database");
                     Item(transfer.DropDownItems, "New").PerformClick();
                     HostRun.Pump();
-                    Click(picture, MouseButtons.Right, Row(Day, 0), 1);
-                    transfer = (ToolStripMenuItem)Item(painted.Strips.OfType<ContextMenuStrip>().Last().Items, "Transfer to Database");
+                    transfer = (ToolStripMenuItem)Item(Menu(picture, Row(Day, 0)).Items, "Transfer to Database");
                     transfer.ShowDropDown();
                     Item(transfer.DropDownItems, "Database " + run.Main.EnumTarget<DatabaseForm>(null, true).Single().Text.Split(' ')[1]).PerformClick();
                     Assert.Equal(new[] { "2: ", "1: " }, Cards(run).Select(s => s.Substring(0, 3)));
@@ -171,10 +178,7 @@ namespace SchedularTests
             using (HostRun run = new HostRun())
                 HostRun.Ui(delegate
                 {
-                    Painted painted = new Painted();
-                    ToolStripManager.Renderer = painted;
-                    Click(Picture(Start(run)), MouseButtons.Right, Row(Day, 4), 1);
-                    ContextMenuStrip menu = painted.Strips.OfType<ContextMenuStrip>().Last();
+                    ContextMenuStrip menu = Menu(Picture(Start(run)), Row(Day, 4));
                     Assert.Equal(new[] { "E", "F", "G" }, menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
                     ToolStripMenuItem transfer = (ToolStripMenuItem)((ToolStripMenuItem)menu.Items[1]).DropDownItems[0];
                     Item(transfer.DropDownItems, "New").PerformClick();
