@@ -677,7 +677,7 @@ namespace EvreMex.Plugin.Schedular
 
 		private void DrawTime(Graphics g, RectangleF rect, Font font, int tm)
 		{
-			StringFormat f = StringFormat.GenericDefault;
+			StringFormat f = new StringFormat();
 			f.Alignment = f.LineAlignment = StringAlignment.Center;
 			f.FormatFlags |= StringFormatFlags.NoClip;
 			
@@ -795,7 +795,7 @@ namespace EvreMex.Plugin.Schedular
 			//-------------------------
 			//スケジュールの描画
 			//-------------------------
-			StringFormat sf = StringFormat.GenericDefault;
+			StringFormat sf = new StringFormat();
 			sf.LineAlignment = StringAlignment.Center;
 			sf.Alignment = StringAlignment.Near;
 			sf.FormatFlags &= ~StringFormatFlags.NoClip;
@@ -1071,7 +1071,7 @@ namespace EvreMex.Plugin.Schedular
 			//-------------------------
 			int idx=0;
 			Color fontcolor;
-			StringFormat format = StringFormat.GenericDefault;
+			StringFormat format = new StringFormat();
 			format.Alignment = StringAlignment.Center;
 			format.LineAlignment = StringAlignment.Center;
 			format.FormatFlags |= StringFormatFlags.NoClip;
@@ -1081,7 +1081,7 @@ namespace EvreMex.Plugin.Schedular
 			font.Dispose();
 			float fnsz = Math.Max(leftwidth*0.8f*100/s2.Width, 1);
 			font = new Font(FontFamily.GenericSansSerif, fnsz, GraphicsUnit.Pixel);
-			StringFormat sffn = StringFormat.GenericDefault;
+			StringFormat sffn = new StringFormat();
 			sffn.Alignment = StringAlignment.Far;
 			sffn.LineAlignment = StringAlignment.Center;
 			sffn.FormatFlags |= StringFormatFlags.NoClip;
@@ -1154,7 +1154,7 @@ namespace EvreMex.Plugin.Schedular
 			g.SetClip(new Rectangle(0,0,width,height));
 			font = new Font(FontFamily.GenericSansSerif, lineheight/2.2f, GraphicsUnit.Pixel);
 			//文字の描画設定
-			StringFormat formatfn = StringFormat.GenericDefault;
+			StringFormat formatfn = new StringFormat();
 			formatfn.Alignment = StringAlignment.Near;
 			formatfn.LineAlignment = StringAlignment.Near;
 			formatfn.FormatFlags &= ~StringFormatFlags.NoClip;	//範囲外は描かない
@@ -1463,7 +1463,7 @@ namespace EvreMex.Plugin.Schedular
 			Color fontcolor;
 			using(Font font = new Font(FontFamily.GenericSansSerif, topHeight-4, GraphicsUnit.Pixel))
 			{
-				StringFormat format = StringFormat.GenericDefault;
+				StringFormat format = new StringFormat();
 				format.Alignment = StringAlignment.Center;
 				format.LineAlignment = StringAlignment.Center;
 				format.FormatFlags |= StringFormatFlags.NoClip;
@@ -1519,7 +1519,7 @@ namespace EvreMex.Plugin.Schedular
 			Font fnt1 = new Font(FontFamily.GenericSansSerif, Math.Max(count*.8f, 1), GraphicsUnit.Pixel);
 			Font fnt2 = new Font(FontFamily.GenericSansSerif, Math.Max(count*.6f, 1), GraphicsUnit.Pixel);
 			int ofs = (int)(count*0.1f);
-			StringFormat sf = StringFormat.GenericDefault;
+			StringFormat sf = new StringFormat();
 			sf.Alignment = StringAlignment.Near;
 			sf.LineAlignment = StringAlignment.Center;
 			sf.Trimming = StringTrimming.EllipsisCharacter;
@@ -1563,7 +1563,7 @@ namespace EvreMex.Plugin.Schedular
 							Pen bar1 = new Pen(c1);
 							g.DrawPath(bar1, path);
 							bar1.Dispose();
-							StringFormat sfn = StringFormat.GenericDefault;
+							StringFormat sfn = new StringFormat();
 							sfn.Alignment = StringAlignment.Center;
 							g.DrawString(string.Format(Properties.Resources.strOther, celldata.extradata.Count),
 								fnt2, brushfn, rect, sfn);

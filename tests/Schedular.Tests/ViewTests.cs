@@ -98,6 +98,34 @@ namespace SchedularTests
         }
 
         [Fact]
+        public void MonthDayNumbersAfterAnOtherCellStayInsideTheirCells()
+        {
+            using (HostRun run = new HostRun())
+            {
+                DateTime busy = First.AddDays(19);
+                for (int i = 0; i < 6; i++)
+                    run.Add("E" + i, busy.AddHours(8 + i), busy.AddHours(9 + i));
+                HostRun.Ui(delegate
+                {
+                    SchedularForm form = run.Start();
+                    Bitmap bmp = new Bitmap(800, 700);
+                    using (Graphics g = Graphics.FromImage(bmp))
+                    {
+                        g.Clear(Color.White);
+                        form.DrawMonthSchedular(false, g, 800, 700);
+                    }
+                    // The day numbers of the next week row stand right of each cell's left line.
+                    int week = Array.FindIndex(form.MonthData, c => c.date == busy) / 7 + 1;
+                    double barwidth = 800 / 7.0, barheight = (700 - 23) / 6.0;
+                    for (int idx = 1; idx < 7; idx++)
+                        for (int x = -6; x < -1; x++)
+                            for (int y = 2; y < (int)(barheight / 6); y++)
+                                Assert.False(Painted(bmp, (int)(idx * barwidth) + x, week * barheight + 23 + y));
+                });
+            }
+        }
+
+        [Fact]
         public void WeekShowsSevenDaysFromSundayWithBarsAtTheirHours()
         {
             using (HostRun run = new HostRun())
