@@ -260,21 +260,22 @@ namespace EvreMex.Plugin.Schedular
 					{
 						DBAttributedData data = this.table.GetAttributedValue(DBAttrType.Date | DBAttrType.EndDate, (int)param[0]);
 						DateTime ff, tt;
-						// Month cells are checked first, then week cells, then day cells. Several
-						// of these can be non-null at once, so the month range wins.
-						if(this.cells_m!=null)
+						// The shown view's period, from the start of its first day to the end of
+						// its last day; the button checked chooses the view, as in CreateSchedular.
+						if(tsBtnMonth.Checked)
 						{
 							ff = this.cells_m[0].date;
 							tt = this.cells_m[this.cells_m.Length-1].date.AddDays(1);
 						}
-						else if(this.cells_w != null)
+						else if(tsBtnWeek.Checked)
 						{
-							ff = this.cells_w[0].date;
-							tt = this.cells_w[this.cells_w.Length-1].date;
+							ff = this.cells_w[0].date.Date;
+							tt = this.cells_w[this.cells_w.Length-1].date.Date.AddDays(1);
 						}
 						else
 						{
-							ff = tt = this.cells_d.date;
+							ff = this.cells_d.date.Date;
+							tt = ff.AddDays(1);
 						}
 						// Redraw only when the changed card's range overlaps the shown period. The
 						// same three overlap cases are used in CreateDaysSQL.

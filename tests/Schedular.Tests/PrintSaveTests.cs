@@ -198,6 +198,13 @@ namespace SchedularTests
                     id = run.Add("Last", last.AddHours(10), last.AddHours(11));
                     form.NotifyUpdate(UpdateType.AddCard, run.Table, new object[] { id });
                     Assert.Contains(form.MonthData.Last().regular, d => d != null && d.title == "Last");
+                    // The day view on a day after the month drawn last reads its own day again.
+                    HostRun.Click(form, "tsBtnDay");
+                    form.MainToolStrip.Items.OfType<ToolStripDate>().Single().Value = last.AddDays(3);
+                    HostRun.Pump();
+                    id = run.Add("Day", last.AddDays(3).AddHours(14), last.AddDays(3).AddHours(15));
+                    form.NotifyUpdate(UpdateType.AddCard, run.Table, new object[] { id });
+                    Assert.Contains(form.DayData.list, d => d.title == "Day");
                 });
         }
     }
