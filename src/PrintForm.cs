@@ -38,9 +38,12 @@ namespace EvreMex.Plugin.Schedular
             // Preview runs the same PrintPage handler, so the page counter is reset here too.
             p = 0;
             preview.ClientSize = new Size(600, 800);
-            // Mono's preview leaves its own print controller on the document, so that a later
-            // Print would go to the preview; the document's controller is put back.
+            // Mono's print dialog wraps the document's controller in a status dialog, and Mono's
+            // preview prints through such a controller instead of its own; so the preview starts
+            // with none. It leaves its own controller on the document, so that a later Print would
+            // go to the preview; the document's controller is put back.
             System.Drawing.Printing.PrintController controller = pdoc.PrintController;
+            pdoc.PrintController = null;
             preview.ShowDialog();
             pdoc.PrintController = controller;
         }

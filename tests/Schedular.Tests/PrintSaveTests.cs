@@ -144,6 +144,40 @@ namespace SchedularTests
         }
 
         [Fact]
+        public void PreviewAfterPrintShowsThePagesAndSendsNothingToTheQueue()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF");
+            Directory.CreateDirectory(folder);
+            int before = Directory.GetFiles(folder, "*.pdf").Length;
+            int pages = 0;
+            using (HostRun run = new HostRun())
+                HostRun.Ui(delegate
+                {
+                    run.Start();
+                    HostRun.OnModal(delegate(Form print)
+                    {
+                        HostRun.OnModal(delegate(Form dialog) { ((Button)dialog.AcceptButton).PerformClick(); });
+                        ((Button)print.Controls["btnPrint"]).PerformClick();
+                        HostRun.OnModal(delegate(Form preview)
+                        {
+                            PrintPreviewControl control = All(preview).OfType<PrintPreviewControl>().Single();
+                            pages = ((PreviewPageInfo[])typeof(PrintPreviewControl).GetField("page_infos", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control)).Length;
+                            preview.Close();
+                        });
+                        ((Button)print.Controls["btnPreview"]).PerformClick();
+                        print.Close();
+                    });
+                    FileMenu(run, "Print").PerformClick();
+                });
+            Assert.Equal(1, pages);
+            DateTime until = DateTime.Now.AddSeconds(30);
+            while (Directory.GetFiles(folder, "*.pdf").Length == before && DateTime.Now < until)
+                System.Threading.Thread.Sleep(200);
+            System.Threading.Thread.Sleep(5000);
+            Assert.Equal(before + 1, Directory.GetFiles(folder, "*.pdf").Length);
+        }
+
+        [Fact]
         public void SaveWritesTheViewInTheFormatOfTheExtension()
         {
             using (HostRun run = new HostRun())
