@@ -117,12 +117,30 @@ namespace SchedularTests
             return ((ToolStripMenuItem)run.Main.MainMenuStrip.Items[0]).DropDownItems[name];
         }
 
-        [Fact]
-        public void PrintWindowPreviewsThenSendsThePagesToThePrinterQueue()
+        /// <summary>
+        /// The number of PDF files that the printer queue has written.
+        /// </summary>
+        static int Printed()
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF");
             Directory.CreateDirectory(folder);
-            int before = Directory.GetFiles(folder, "*.pdf").Length;
+            return Directory.GetFiles(folder, "*.pdf").Length;
+        }
+
+        /// <summary>
+        /// Waits up to 30 seconds for a PDF file beyond the given number.
+        /// </summary>
+        static void WaitPrinted(int before)
+        {
+            DateTime until = DateTime.Now.AddSeconds(30);
+            while (Printed() == before && DateTime.Now < until)
+                System.Threading.Thread.Sleep(200);
+        }
+
+        [Fact]
+        public void PrintWindowPreviewsThenSendsThePagesToThePrinterQueue()
+        {
+            int before = Printed();
             using (HostRun run = new HostRun())
                 HostRun.Ui(delegate
                 {
@@ -137,18 +155,14 @@ namespace SchedularTests
                     });
                     FileMenu(run, "Print").PerformClick();
                 });
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (Directory.GetFiles(folder, "*.pdf").Length == before && DateTime.Now < until)
-                System.Threading.Thread.Sleep(200);
-            Assert.Equal(before + 1, Directory.GetFiles(folder, "*.pdf").Length);
+            WaitPrinted(before);
+            Assert.Equal(before + 1, Printed());
         }
 
         [Fact]
         public void PreviewAfterPrintShowsThePagesAndSendsNothingToTheQueue()
         {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF");
-            Directory.CreateDirectory(folder);
-            int before = Directory.GetFiles(folder, "*.pdf").Length;
+            int before = Printed();
             int pages = 0;
             using (HostRun run = new HostRun())
                 HostRun.Ui(delegate
@@ -170,11 +184,9 @@ namespace SchedularTests
                     FileMenu(run, "Print").PerformClick();
                 });
             Assert.Equal(1, pages);
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (Directory.GetFiles(folder, "*.pdf").Length == before && DateTime.Now < until)
-                System.Threading.Thread.Sleep(200);
+            WaitPrinted(before);
             System.Threading.Thread.Sleep(5000);
-            Assert.Equal(before + 1, Directory.GetFiles(folder, "*.pdf").Length);
+            Assert.Equal(before + 1, Printed());
         }
 
         [Fact]

@@ -19,6 +19,20 @@ namespace SchedularTests
             return c.R < 250 || c.G < 250 || c.B < 250;
         }
 
+        /// <summary>
+        /// The month view as the form draws it on screen, 800 by 700.
+        /// </summary>
+        static Bitmap Month(SchedularForm form)
+        {
+            Bitmap bmp = new Bitmap(800, 700);
+            using (Graphics g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.White);
+                form.DrawMonthSchedular(false, g, 800, 700);
+            }
+            return bmp;
+        }
+
         [Fact]
         public void HostFindsPluginWithNameAndIconAndHandsItTheUtility()
         {
@@ -83,12 +97,7 @@ namespace SchedularTests
 
                     int start = Array.FindIndex(form.MonthData, c => c.date == First.AddDays(10));
                     Assert.All(form.MonthData.Skip(start).Take(3), c => Assert.Equal("Trip", c.regular[0].title));
-                    Bitmap bmp = new Bitmap(800, 700);
-                    using (Graphics g = Graphics.FromImage(bmp))
-                    {
-                        g.Clear(Color.White);
-                        form.DrawMonthSchedular(false, g, 800, 700);
-                    }
+                    Bitmap bmp = Month(form);
                     // Row 0 of a cell lies one sixth of a week row below the day number.
                     double barwidth = 800 / 7.0, barheight = (700 - 23) / 6.0, line = (int)(barheight / 6);
                     Assert.True(Painted(bmp, (start % 7 + 0.5) * barwidth, (start / 7) * barheight + 23 + line * 1.5));
@@ -108,12 +117,7 @@ namespace SchedularTests
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
-                    Bitmap bmp = new Bitmap(800, 700);
-                    using (Graphics g = Graphics.FromImage(bmp))
-                    {
-                        g.Clear(Color.White);
-                        form.DrawMonthSchedular(false, g, 800, 700);
-                    }
+                    Bitmap bmp = Month(form);
                     // The day numbers of the next week row stand right of each cell's left line.
                     int week = Array.FindIndex(form.MonthData, c => c.date == busy) / 7 + 1;
                     double barwidth = 800 / 7.0, barheight = (700 - 23) / 6.0;
