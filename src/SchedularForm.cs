@@ -680,7 +680,7 @@ namespace EvreMex.Plugin.Schedular
 		{
 			StringFormat f = new StringFormat();
 			f.Alignment = f.LineAlignment = StringAlignment.Center;
-			f.FormatFlags |= StringFormatFlags.NoClip;
+			f.FormatFlags |= StringFormatFlags.NoClip | StringFormatFlags.NoWrap;
 			
 			// The text is drawn at the eight one-pixel offsets in white, then at the centre in
 			// black (i==8), which gives the label a white halo.

@@ -154,6 +154,10 @@ namespace SchedularTests
                     double x = 600 / 14.0 + (day + 0.5) * (600 - 600 / 14.0) / 7, hour = (700 - 23) / 24.0;
                     Assert.True(Painted(bmp, x, 23 + 9.5 * hour));
                     Assert.False(Painted(bmp, x, 23 + 10.5 * hour));
+                    // The 10:00 label stands on one line: below it, up to the 11:00 label, the left column is blank.
+                    for (int lx = 5; lx < 38; lx++)
+                        for (double ly = 23 + 10.3 * hour; ly < 23 + 10.7 * hour; ly++)
+                            Assert.False(Painted(bmp, lx, ly));
                     // An entry over midnight ends on Monday at its end time.
                     x = 600 / 14.0 + 1.5 * (600 - 600 / 14.0) / 7;
                     Assert.True(Painted(bmp, x, 23 + 1.5 * hour));
