@@ -1352,13 +1352,13 @@ namespace EvreMex.Plugin.Schedular
 			Dictionary<DBAttrType, string> ap;
 			string attr;
 			GetAttrData(out ap, out attr);
-			// Filter on year and month separately: the start year and start month must both be no
-			// later than the shown month. The same test with >= applies to the end date when that
-			// column exists.
-			string sql = string.Format("SELECT {0} FROM {1} WHERE (EXTRACT({2} FROM {3}) <= {4} AND EXTRACT({5} FROM {3}) <= {6})",
+			// Filter on year and month together (year*12+month): the start must be no later than
+			// the shown month. The same test with >= applies to the end date when that column
+			// exists.
+			string sql = string.Format("SELECT {0} FROM {1} WHERE (EXTRACT({2} FROM {3})*12 + EXTRACT({5} FROM {3}) <= {4}*12 + {6})",
 				attr, table.TableName, YEAR, ap[DBAttrType.Date], date.Year, MONTH, date.Month);
 			if(ap.ContainsKey(DBAttrType.EndDate))
-				sql += string.Format(" AND (EXTRACT({0} FROM {1}) >= {2} AND EXTRACT({3} FROM {1}) >= {4})",
+				sql += string.Format(" AND (EXTRACT({0} FROM {1})*12 + EXTRACT({3} FROM {1}) >= {2}*12 + {4})",
 				YEAR, ap[DBAttrType.EndDate], date.Year, MONTH, date.Month);
 			sql += string.Format(" ORDER BY {0};", ap[DBAttrType.Date]);
 			DateTime mon = this.tsdate.Value;

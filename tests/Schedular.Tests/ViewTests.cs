@@ -87,6 +87,8 @@ namespace SchedularTests
                 for (int i = 0; i < 7; i++)
                     run.Add("E" + i, busy.AddHours(8 + i), busy.AddHours(9 + i));
                 run.Add("Trip", First.AddDays(10), First.AddDays(12).AddHours(12));
+                DateTime eve = new DateTime(Today.Year, 12, 30);
+                run.Add("NewYear", eve, eve.AddDays(3));
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
@@ -102,6 +104,12 @@ namespace SchedularTests
                     double barwidth = 800 / 7.0, barheight = (700 - 23) / 6.0, line = (int)(barheight / 6);
                     Assert.True(Painted(bmp, (start % 7 + 0.5) * barwidth, (start / 7) * barheight + 23 + line * 1.5));
                     Assert.False(Painted(bmp, (start % 7 + 0.5) * barwidth, (start / 7) * barheight + 23 + line * 2.5));
+                    // An entry over the new year stands in December and in January.
+                    form.MainToolStrip.Items.OfType<ToolStripDate>().Single().Value = eve;
+                    HostRun.Pump();
+                    Assert.Equal("NewYear", form.MonthData.Single(c => c.date == eve).regular[0].title);
+                    HostRun.Click(form, "tsBtnNext");
+                    Assert.Equal("NewYear", form.MonthData.Single(c => c.date == eve.AddDays(2)).regular[0].title);
                 });
             }
         }
