@@ -64,6 +64,7 @@ namespace EvreMex.Plugin.Schedular
             // 
             // pdoc
             // 
+            this.pdoc.BeginPrint += new System.Drawing.Printing.PrintEventHandler(this.pdoc_BeginPrint);
             this.pdoc.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.pdoc_PrintPage);
             // 
             // preview

@@ -33,6 +33,12 @@ namespace EvreMex.Plugin.Schedular
             pdoc.Print();
         }
 
+        private void pdoc_BeginPrint(object sender, System.Drawing.Printing.PrintEventArgs e)
+        {
+            // Every job starts at the first day row, also one that the preview window starts.
+            p = 0;
+        }
+
         private void btnPreview_Click(object sender, EventArgs e)
         {
             // Preview runs the same PrintPage handler, so the page counter is reset here too.

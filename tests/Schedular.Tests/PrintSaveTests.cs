@@ -28,11 +28,10 @@ namespace SchedularTests
         }
 
         /// <summary>
-        /// The pages of the form's print job, as the print window's preview makes them.
+        /// The pages of a print job of the print window, as its preview makes them.
         /// </summary>
-        static Bitmap[] Preview(SchedularForm form)
+        static Bitmap[] Preview(PrintForm print)
         {
-            PrintForm print = new PrintForm(form);
             PrintDocument pdoc = (PrintDocument)typeof(PrintForm).GetField("pdoc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(print);
             PreviewPrintController preview = new PreviewPrintController();
             pdoc.PrintController = preview;
@@ -56,7 +55,10 @@ namespace SchedularTests
                 {
                     SchedularForm form = run.Start();
                     HostRun.Click(form, "tsBtnDay");
-                    Bitmap[] pages = Preview(form);
+                    // The second job, as the preview window's print button starts it, prints the same pages.
+                    PrintForm print = new PrintForm(form);
+                    Preview(print);
+                    Bitmap[] pages = Preview(print);
                     // Each entry's bar fills its row; count the rows with a bar down the page's middle.
                     List<int> rows = new List<int>();
                     foreach (Bitmap page in pages)
@@ -92,7 +94,7 @@ namespace SchedularTests
                     foreach (string view in new[] { "tsBtnMonth", "tsBtnWeek" })
                     {
                         HostRun.Click(form, view);
-                        Bitmap page = Preview(form).Single();
+                        Bitmap page = Preview(new PrintForm(form)).Single();
                         Rectangle ink = Rectangle.Empty;
                         bool title = false;
                         for (int y = 0; y < page.Height; y++)
