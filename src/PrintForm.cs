@@ -115,6 +115,7 @@ namespace EvreMex.Plugin.Schedular
                         g.DrawString(sform.DateTitle,
                             f, Brushes.Black, new Rectangle(rect.Left, rect.Top, rect.Width,
                             row_height), format);
+                        format.Dispose();
                         f.Dispose();
                     }
 
@@ -125,6 +126,7 @@ namespace EvreMex.Plugin.Schedular
                     sform.DrawDaySchedular(true, g, rect.Width, scheduler_height,daypt_pos,now_rows);
 
                     g.ResetTransform();
+                    m3.Dispose();
                     daypt_pos += now_rows;
                     // Since p is now above 0, the next page keeps daypt_pos and continues from the
                     // remaining rows.
@@ -152,6 +154,7 @@ namespace EvreMex.Plugin.Schedular
                         g.DrawString(sform.DateTitle,
                             f, Brushes.Black, new Rectangle(rect.Left, rect.Top, rect.Width,
                             title_height), format);
+                        format.Dispose();
                         f.Dispose();
                     }
                     rect.Y += title_height;
@@ -185,6 +188,7 @@ namespace EvreMex.Plugin.Schedular
                     else
                         sform.DrawWeekSchedular(true, g, prect.Width, prect.Height);
                     g.ResetTransform();
+                    m2.Dispose();
                     break;
             }
             

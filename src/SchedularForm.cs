@@ -1116,6 +1116,7 @@ namespace EvreMex.Plugin.Schedular
 			//日付の描画
 			//-------------------------
 			int[] rectleft = new int[7];
+			font.Dispose();
 			font = new Font(FontFamily.GenericSansSerif, barwidth*100/s1.Width-1, GraphicsUnit.Pixel);
 			float x = leftwidth;
 			Rectangle rect;
