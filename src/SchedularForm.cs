@@ -1355,12 +1355,12 @@ namespace EvreMex.Plugin.Schedular
 			GetAttrData(out ap, out attr);
 			// Filter on year and month together (year*12+month): the start must be no later than
 			// the shown month. The same test with >= applies to the end date when that column
-			// exists.
+			// exists; an empty end date counts as the start date, as below.
 			string sql = string.Format("SELECT {0} FROM {1} WHERE (EXTRACT({2} FROM {3})*12 + EXTRACT({5} FROM {3}) <= {4}*12 + {6})",
 				attr, table.TableName, YEAR, ap[DBAttrType.Date], date.Year, MONTH, date.Month);
 			if(ap.ContainsKey(DBAttrType.EndDate))
-				sql += string.Format(" AND (EXTRACT({0} FROM {1})*12 + EXTRACT({3} FROM {1}) >= {2}*12 + {4})",
-				YEAR, ap[DBAttrType.EndDate], date.Year, MONTH, date.Month);
+				sql += string.Format(" AND (EXTRACT({0} FROM COALESCE({1},{5}))*12 + EXTRACT({3} FROM COALESCE({1},{5})) >= {2}*12 + {4})",
+				YEAR, ap[DBAttrType.EndDate], date.Year, MONTH, date.Month, ap[DBAttrType.Date]);
 			sql += string.Format(" ORDER BY {0};", ap[DBAttrType.Date]);
 			DateTime mon = this.tsdate.Value;
 			// The number of week rows is the zero-based week index of the month's last day plus

@@ -54,11 +54,12 @@ namespace SchedularTests
             using (HostRun run = new HostRun())
             {
                 run.Add("A", Today.AddHours(9), Today.AddHours(10));
+                run.Add("Open", Today.AddHours(20), null);
                 HostRun.Ui(delegate
                 {
                     SchedularForm form = run.Start();
                     Assert.Equal(Today.ToString("Y"), form.DateTitle);
-                    Assert.Equal("A", form.MonthData.Single(c => c.date == Today).regular[0].title);
+                    Assert.Equal(new[] { "A", "Open" }, form.MonthData.Single(c => c.date == Today).regular.Take(2).Select(d => d.title));
                 });
             }
         }
