@@ -28,21 +28,18 @@ namespace EvreMex.Plugin.Schedular
         {
             if (print.ShowDialog() == DialogResult.Cancel)
                 return;
-            // Resetting p makes the first PrintPage restart daypt_pos at row 0.
-            p = 0;
             pdoc.Print();
         }
 
         private void pdoc_BeginPrint(object sender, System.Drawing.Printing.PrintEventArgs e)
         {
-            // Every job starts at the first day row, also one that the preview window starts.
+            // Every job starts at the first day row: the print and preview buttons' jobs, and one
+            // that the preview window starts.
             p = 0;
         }
 
         private void btnPreview_Click(object sender, EventArgs e)
         {
-            // Preview runs the same PrintPage handler, so the page counter is reset here too.
-            p = 0;
             preview.ClientSize = new Size(600, 800);
             // Mono's print dialog wraps the document's controller in a status dialog, and Mono's
             // preview prints through such a controller instead of its own; so the preview starts
