@@ -1034,11 +1034,10 @@ namespace EvreMex.Plugin.Schedular
 							}
 							else
 							{
-								// 864000000000 is the number of ticks in one day, so this gives
-								// the whole days between the week's Sunday and the end. The result
+								// The whole days between the week's Sunday and the end. The result
 								// is capped at Saturday (6).
 								long ticks = sdata.date2.Ticks - cell_d[0].date.Date.Ticks;
-								ticks/=864000000000L;
+								ticks/=TimeSpan.TicksPerDay;
 								to = (int)ticks;
 								if(to>6)
 									to = 6;
