@@ -103,7 +103,7 @@ namespace EvreMex.Plugin.Schedular
                     // needs a positive size.
                     if (title_fontheight >= 1)
                     {
-                        Font f = new Font(FontFamily.GenericSansSerif, row_height * 0.9f,
+                        Font f = new Font(FontFamily.GenericSansSerif, title_fontheight,
                             GraphicsUnit.Pixel);
                         StringFormat format = new StringFormat();
                         format.LineAlignment = StringAlignment.Center;
