@@ -1541,7 +1541,7 @@ namespace EvreMex.Plugin.Schedular
 				for(int bar=0; bar<5; bar++)
 				{
 					idx=0;
-					bool leftRound = false, rightRound = false;
+					bool leftSquare = false, rightSquare = false;
 					RectangleF brect=RectangleF.Empty;
 					while(idx<7)
 					{
@@ -1588,16 +1588,16 @@ namespace EvreMex.Plugin.Schedular
 							if(dData.date1.Date == celldata.date || idx==0)
 							{
 								if(idx == 0 && dData.date1.Date!=celldata.date)
-									leftRound = true;
+									leftSquare = true;
 								else
-									leftRound = false;
+									leftSquare = false;
 								brect = new RectangleF(idx*(float)barwidth, week*(float)barheight+(topHeight+(bar+1)*count), (float)barwidth, (float)count);
 							}
 							if(dData.date2.Date == celldata.date || idx==6)
 							{
 								if(brect.IsEmpty)
 								{
-									leftRound = true;
+									leftSquare = true;
 									int i;
 									for(i = idx; i>=0; i--)
 									{
@@ -1613,14 +1613,14 @@ namespace EvreMex.Plugin.Schedular
 									}
 								}
 								if(idx == 6 && dData.date2.Date!=celldata.date)
-									rightRound = true;
+									rightSquare = true;
 								else
-									rightRound = false;
+									rightSquare = false;
 								brect.Width = ((float)idx+1)*(float)barwidth-(float)brect.X-1;
 								Rectangle bh = Rectangle.Round(brect);
 								bh.Inflate(0, -1);
 								GraphicsPath path = new GraphicsPath();
-								if(leftRound)
+								if(leftSquare)
 								{
 									path.AddLine(bh.Left+round, bh.Bottom, bh.Left, bh.Bottom);
 									path.AddLine(bh.Left, bh.Bottom, bh.Left, bh.Top);
@@ -1633,7 +1633,7 @@ namespace EvreMex.Plugin.Schedular
 									path.AddArc(bh.Left, bh.Top, bcount, bcount, 180, 90);
 								}
 								path.AddLine(bh.Left+round, bh.Top, bh.Right-round, bh.Top);
-								if(rightRound)
+								if(rightSquare)
 								{
 									path.AddLine(bh.Right-round, bh.Top, bh.Right, bh.Top);
 									path.AddLine(bh.Right, bh.Top, bh.Right, bh.Bottom);
