@@ -9,7 +9,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 
 using EvreMex.Plugin;
 using EvreMex.Plugin.Schedular.Properties;
@@ -38,9 +37,6 @@ namespace EvreMex.Plugin.Schedular
 		private System.Windows.Forms.ContextMenuStrip cmenu;
 		private System.Windows.Forms.ToolStripMenuItem tsColor;
 		private System.Windows.Forms.ToolStripSeparator toolStripSeparator2;
-
-		[System.Runtime.InteropServices.DllImport("user32")]
-		protected static extern bool ShowWindow(IntPtr hWnd, int flags);
 		#endregion
 		private IFirebirdTable table;
 
