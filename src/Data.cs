@@ -5,7 +5,7 @@ namespace EvreMex.Plugin.Schedular
 {
     public class ScheduleData
     {
-        public int index;
+        public int id;
         public string title;
         public int category;
         public DateTime date1;

@@ -622,8 +622,8 @@ namespace EvreMex.Plugin.Schedular
 			ScheduleData data = new ScheduleData();
 			foreach(var kp in ap)
 			{
-				// The ID is read inside the loop, so an empty ap leaves index at 0.
-				data.index = (int)h["ID"];
+				// The ID is read inside the loop, so an empty ap leaves id at 0.
+				data.id = (int)h["ID"];
 				string key = kp.Value.ToUpper();
 				if(!h.Contains(key))
 					continue;
@@ -662,7 +662,7 @@ namespace EvreMex.Plugin.Schedular
 				}
 			}
 			if(string.IsNullOrEmpty(data.title))
-				data.title = data.index.ToString();
+				data.title = data.id.ToString();
 			// If the dates are reversed they are swapped, so date1 is never after a set date2. A
 			// missing end date (MinValue) is left alone.
 			if(data.date2 != DateTime.MinValue && data.date1 > data.date2)
@@ -1791,7 +1791,7 @@ namespace EvreMex.Plugin.Schedular
 			}
 			if(sdata==null)
 				return;
-			rform.ReceiveCard( new int[]{sdata.index} );
+			rform.ReceiveCard( new int[]{sdata.id} );
 		}
 
 		private void OnOpeningReciveForm(object sender, EventArgs e)
@@ -1842,7 +1842,7 @@ namespace EvreMex.Plugin.Schedular
 			var form = Schedular.util.AppendNewPluginForm(this.table, pnode, plugin);
 			if(form is IReceiveCard)
 			{
-				((IReceiveCard)form).ReceiveCard( new int[]{sdata.index} );
+				((IReceiveCard)form).ReceiveCard( new int[]{sdata.id} );
 			}
 		}
 
@@ -1882,7 +1882,7 @@ namespace EvreMex.Plugin.Schedular
 						{
 							ToolStripMenuItem itm1 = new ToolStripMenuItem();
 							if(string.IsNullOrEmpty(data.title))
-								itm1.Text = data.index.ToString();
+								itm1.Text = data.id.ToString();
 							else
 								itm1.Text = data.title;
 							itm1.Tag = data;
@@ -2020,7 +2020,7 @@ namespace EvreMex.Plugin.Schedular
 						IReceiveCard pform = FindDatabaseForm();
 						if(pform!=null && this.rectlist[i].data is ScheduleData)
 						{
-							pform.ReceiveCard(new int[]{((ScheduleData)this.rectlist[i].data).index});
+							pform.ReceiveCard(new int[]{((ScheduleData)this.rectlist[i].data).id});
 						}
 						if(pform is Form)
 						{
@@ -2135,7 +2135,7 @@ namespace EvreMex.Plugin.Schedular
 				if(stc.rect.Contains(pt) && stc.data is ScheduleData)
 				{
 					ScheduleData sdata = (ScheduleData)stc.data;
-					DBAttributedData maindata = table.GetAttributedValue(DBAttrType.Body, sdata.index);
+					DBAttributedData maindata = table.GetAttributedValue(DBAttrType.Body, sdata.id);
 					if(string.IsNullOrEmpty(maindata.main))
 						break;
 					//文章フォームの表示
