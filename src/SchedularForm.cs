@@ -798,8 +798,8 @@ namespace EvreMex.Plugin.Schedular
 			sf.FormatFlags &= ~StringFormatFlags.NoClip;
 			sf.FormatFlags |= StringFormatFlags.NoWrap;
 			sf.Trimming = StringTrimming.Character;
-			DateTime today = cells_d.date;
-			DateTime tomorrow = today.Date.AddDays(1);
+			DateTime thisday = cells_d.date;
+			DateTime nextday = thisday.Date.AddDays(1);
 			idx=0;
 			float yofs;
 			float round = lineHeight*0.1f;
@@ -831,7 +831,7 @@ namespace EvreMex.Plugin.Schedular
 					//描画するラインの計算
 					bool usearcleft=false, usearcright=false, startLine=false;
 					float x1, x2;
-					if(dt.date1 < today.Date)
+					if(dt.date1 < thisday.Date)
 					{
 						x1 = topwidth;
 					}
@@ -849,7 +849,7 @@ namespace EvreMex.Plugin.Schedular
 						x2 = x1+wofs*4;
 						startLine = true;
 					}
-					else if(dt.date2 > tomorrow)
+					else if(dt.date2 > nextday)
 					{
 						x2 = width;
 					}
@@ -857,7 +857,7 @@ namespace EvreMex.Plugin.Schedular
 					{
 						long tick;
 						if(!usearcleft)
-							tick = dt.date2.Ticks - today.Date.Ticks;
+							tick = dt.date2.Ticks - thisday.Date.Ticks;
 						else
 							tick = dt.date2.Ticks - dt.date1.Ticks;
 						tick /= TimeSpan.TicksPerMinute;
