@@ -8,10 +8,10 @@ namespace EvreMex.Plugin.Schedular
     public partial class PrintForm : Form
     {
         /// <summary>
-        /// p counts pages already printed in this job, and daypt_pos is the first day row for the
-        /// next page.
+        /// printed_pages counts pages already printed in this job, and daypt_pos is the first day
+        /// row for the next page.
         /// </summary>
-        private int p, daypt_pos;
+        private int printed_pages, daypt_pos;
         private SchedularForm sform;
         public PrintForm(SchedularForm sform)
         {
@@ -35,7 +35,7 @@ namespace EvreMex.Plugin.Schedular
         {
             // Every job starts at the first day row: the print and preview buttons' jobs, and one
             // that the preview window starts.
-            p = 0;
+            printed_pages = 0;
         }
 
         private void btnPreview_Click(object sender, EventArgs e)
@@ -87,7 +87,7 @@ namespace EvreMex.Plugin.Schedular
             switch (sform.ScheduleType)
             {
                 case ScheduleType.Day:
-                    if (p == 0)
+                    if (printed_pages == 0)
                         daypt_pos = 0;
                     int total_rows = sform.DayData.list.Count - daypt_pos;
                     int row_height = CentiToPixel(0.5f, g.DpiY);
@@ -125,12 +125,12 @@ namespace EvreMex.Plugin.Schedular
                     g.ResetTransform();
                     m3.Dispose();
                     daypt_pos += now_rows;
-                    // Since p is now above 0, the next page keeps daypt_pos and continues from the
-                    // remaining rows.
+                    // Since printed_pages is now above 0, the next page keeps daypt_pos and continues
+                    // from the remaining rows.
                     if (daypt_pos < sform.DayData.list.Count)
                     {
                         e.HasMorePages = true;
-                        p++;
+                        printed_pages++;
                     }
                     else
                         e.HasMorePages = false;
