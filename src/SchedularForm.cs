@@ -1376,7 +1376,6 @@ namespace EvreMex.Plugin.Schedular
 			DateTime todate = mon.AddDays(-1);
 			TimeSpan ofs = todate - fromdate;
 			int maxdays = ofs.Days;
-			mon = this.tsdate.Value;
 			Dictionary<string, int> catdic = new Dictionary<string, int>();
 			IFbResult result = null;
 			try
