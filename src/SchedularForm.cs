@@ -1586,7 +1586,7 @@ namespace EvreMex.Plugin.Schedular
 									leftSquare = true;
 								else
 									leftSquare = false;
-								brect = new RectangleF(idx*(float)barwidth, week*(float)barheight+(topHeight+(bar+1)*count), (float)barwidth, (float)count);
+								brect = new RectangleF(idx*(float)barwidth, week*(float)barheight+(topHeight+(bar+1)*count), (float)barwidth, count);
 							}
 							if(dData.date2.Date == celldata.date || idx==6)
 							{
@@ -1602,7 +1602,7 @@ namespace EvreMex.Plugin.Schedular
 										if(cells_m[week*7 + i].regular[4] != dData)
 										{
 											i++;
-											brect = new RectangleF(i*(float)barwidth, week*(float)barheight+(topHeight+(bar+1)*count), (float)barwidth, (float)count);
+											brect = new RectangleF(i*(float)barwidth, week*(float)barheight+(topHeight+(bar+1)*count), (float)barwidth, count);
 											break;
 										}
 									}
@@ -1611,7 +1611,7 @@ namespace EvreMex.Plugin.Schedular
 									rightSquare = true;
 								else
 									rightSquare = false;
-								brect.Width = ((float)idx+1)*(float)barwidth-(float)brect.X-1;
+								brect.Width = (idx+1)*(float)barwidth-brect.X-1;
 								Rectangle bh = Rectangle.Round(brect);
 								bh.Inflate(0, -1);
 								GraphicsPath path = new GraphicsPath();
