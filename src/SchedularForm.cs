@@ -829,7 +829,7 @@ namespace EvreMex.Plugin.Schedular
 					RectangleF tr = new RectangleF(round, yofs+round, topwidth-round*2, lineHeight-round*2);
 					g.DrawString(dt.title, font, strbrush, tr, sf);
 					//描画するラインの計算
-					bool usearcleft=false, usearcright=false, startLine=false;
+					bool usearcleft=false, usearcright=false, openEnd=false;
 					float x1, x2;
 					if(dt.date1 < thisday.Date)
 					{
@@ -847,7 +847,7 @@ namespace EvreMex.Plugin.Schedular
 					{
 						// An open-ended entry is drawn four hours wide and fades out to the right.
 						x2 = x1+wofs*4;
-						startLine = true;
+						openEnd = true;
 					}
 					else if(dt.date2 > nextday)
 					{
@@ -879,7 +879,7 @@ namespace EvreMex.Plugin.Schedular
 						Color color=ControlPaint.Light(color2, 1.0f);
 						Brush barBrush;
 						Pen generalpen;
-						if(startLine)
+						if(openEnd)
 						{
 							RectangleF rectbar = new RectangleF(x1, yofs, wofs*4, lineHeight);
 							GraphicsPath rpath = new GraphicsPath();
@@ -910,7 +910,7 @@ namespace EvreMex.Plugin.Schedular
 						rects.Add(stct);
 						//描画
 						GraphicsPath path = new GraphicsPath();
-						if(startLine)
+						if(openEnd)
 						{
 							path.AddLine(line.Right, line.Bottom, line.Left+arcofs, line.Bottom);
 						}
@@ -933,7 +933,7 @@ namespace EvreMex.Plugin.Schedular
 							path.AddLine(line.Left, line.Top+arcofs, line.Left, line.Top);
 							path.AddLine(line.Left, line.Top, line.Left+arcofs, line.Top);
 						}
-						if(startLine)
+						if(openEnd)
 						{
 							path.AddLine(line.Left+arcofs, line.Top, line.Right, line.Top);
 						}
@@ -1172,7 +1172,7 @@ namespace EvreMex.Plugin.Schedular
 				float prev;
 				foreach(ScheduleData data in cell.list)
 				{
-					bool left, right, prevLine;	//角丸
+					bool left, right, openEnd;	//角丸
 					// An entry that ends exactly at this day's midnight is not drawn in this day's
 					// column.
 					if(data.date2 == cell.date.Date)	//終了日と同じ
@@ -1183,32 +1183,32 @@ namespace EvreMex.Plugin.Schedular
 					{
 						prev = cell_rect.Top;
 						left = false;
-						prevLine = false;
+						openEnd = false;
 					}
 					else
 					{
 						prev = cell_rect.Top + (data.date1.Hour*60+data.date1.Minute)*lineheight/60.0f;
 						left = true;
-						prevLine = true;
+						openEnd = true;
 					}
 					float after;
 					if(data.date2 == DateTime.MinValue)
 					{
 						after = prev + 2*lineheight;
 						right = false;
-						prevLine = true;
+						openEnd = true;
 					}
 					else if(data.date2 > nextday)
 					{
 						after = cell_rect.Bottom;
 						right = false;
-						prevLine = false;
+						openEnd = false;
 					}
 					else if(data.date2 == nextday)
 					{
 						after = cell_rect.Bottom;
 						right = true;
-						prevLine = false;
+						openEnd = false;
 					}
 					else
 					{
@@ -1226,7 +1226,7 @@ namespace EvreMex.Plugin.Schedular
 							continue;
 						after = prev + (m/60.0f)*lineheight;
 						right=true;
-						prevLine = false;
+						openEnd = false;
 					}
 					rect = Rectangle.Round(RectangleF.FromLTRB(cell_rect.Left, prev, rectleft[cell_idx], after));
 					//バーの描画
@@ -1237,7 +1237,7 @@ namespace EvreMex.Plugin.Schedular
 					Color color = ControlPaint.Light(color2, 1.0f);
 					Brush barbrush;
 					Pen barpen;
-					if(prevLine)
+					if(openEnd)
 					{
 						Rectangle r = rect;
 						r.Y-=1;
@@ -1268,7 +1268,7 @@ namespace EvreMex.Plugin.Schedular
 					rects.Add(stct);
 					//描画
 					GraphicsPath path = new GraphicsPath();
-					if(prevLine)
+					if(openEnd)
 					{
 						path.AddLine(rect.Left, rect.Bottom, rect.Left, rect.Top-arc);
 					}
@@ -1298,7 +1298,7 @@ namespace EvreMex.Plugin.Schedular
 						path.AddLine(rect.Right-arc, rect.Top, rect.Right, rect.Top);
 						path.AddLine(rect.Right, rect.Top, rect.Right, rect.Top+arc);
 					}
-					if(prevLine)
+					if(openEnd)
 					{
 						path.AddLine(rect.Right, rect.Top+arc, rect.Right, rect.Bottom);
 					}
